@@ -41,7 +41,7 @@ namespace SkillSteal
             string.Concat("old", "dev", ".", "SkillSteal");
 
         /// <summary>
-        /// The Harmony id is the plugin GUID, so UnpatchSelf in OnDestroy removes only the patches
+        /// The Harmony id is the plugin GUID, so UnpatchAll(Id) in OnDestroy removes only the patches
         /// made under this id.
         /// </summary>
         private readonly Harmony _harmony = new Harmony(PluginGuid);
@@ -116,7 +116,7 @@ namespace SkillSteal
             }
         }
 
-        private void OnDestroy() => _harmony.UnpatchSelf();
+        private void OnDestroy() => _harmony.UnpatchAll(_harmony.Id);
 
         private static bool IsDedicatedProcess()
         {

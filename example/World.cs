@@ -1,0 +1,205 @@
+// The example host: a small world of games in one process. Each game (the server and each player)
+// lives in its own AssemblyLoadContext with its own copy of the stubs and of SkillSteal.dll, and
+// is reached only through framework types. The host carries RPC packages between the games, shares
+// the world's object data, and steps every game frame by frame on one game clock.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
+
+namespace ExampleHost;
+
+public sealed class World : IDisposable
+{
+    public const double FrameSeconds = 0.1;
+    private const float DefaultDamage = 10f;
+
+    private readonly string _folder;
+    private readonly bool _pvprt;
+    private readonly Action<string> _output;
+    // The world's object data (ZDO values and owners), shared by every game.
+    private readonly Dictionary<long, Dictionary<int, object>> _objects = new Dictionary<long, Dictionary<int, object>>();
+    private readonly Dictionary<string, GameHandle> _games = new Dictionary<string, GameHandle>(StringComparer.OrdinalIgnoreCase);
+    // Creatures and pieces by name: the game that owns each, and its ZDO id.
+    private readonly Dictionary<string, (GameHandle Owner, long Id)> _things = new Dictionary<string, (GameHandle, long)>(StringComparer.OrdinalIgnoreCase);
+    private List<(long Sender, long Target, string Method, byte[] Data)> _inFlight = new List<(long, long, string, byte[])>();
+    private GameHandle _server;
+    private double _time;
+    private long _lastUid;
+
+    public World(string folder, bool pvprt, Action<string> output)
+    {
+        _folder = Path.GetFullPath(folder);
+        _pvprt = pvprt;
+        _output = output;
+    }
+
+    /// <summary>Runs one typed line, then the frames until nothing is in flight.</summary>
+    public void Run(string line)
+    {
+        _output("> " + line);
+        string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0 || words[0].StartsWith("#")) return;
+        try
+        {
+            Do(words);
+        }
+        catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is FormatException || ex is IndexOutOfRangeException)
+        {
+            _output("! " + ex.Message);
+        }
+        Step();
+        for (int i = 0; i < 100 && _inFlight.Count > 0; i++) Step();
+    }
+
+    public void Dispose()
+    {
+        foreach (GameHandle game in _games.Values)
+        {
+            if (game.InWorld) game.Call("leave", new object[0]);
+            game.Call("quit", new object[0]);
+        }
+        _games.Clear();
+    }
+
+    private void Do(string[] words)
+    {
+        switch (words[0].ToLowerInvariant())
+        {
+            case "server": Enter(Boot("server", true), true); return;
+            case "host": Enter(Boot(words[1], false), true); return;
+            case "join":
+                if (_server == null) throw new InvalidOperationException("start a server first: server, or host <name>");
+                Enter(_games.TryGetValue(words[1], out GameHandle known) ? known : Boot(words[1], false), false);
+                return;
+            case "wait":
+                for (double s = 0; s < double.Parse(words[1], CultureInfo.InvariantCulture) - 1e-6; s += FrameSeconds) Step();
+                return;
+        }
+        if (_things.TryGetValue(words[0], out var thing))
+        {
+            DoThing(thing.Owner, thing.Id, words);
+            return;
+        }
+        GameHandle game = Game(words[0]);
+        switch (words.Length > 1 ? words[1].ToLowerInvariant() : "")
+        {
+            case "leave":
+                if (game == _server) throw new InvalidOperationException("the server stays until the end");
+                game.Call("leave", new object[0]);
+                game.InWorld = false;
+                _server.Call("peer", new object[] { game.Uid, game.Name, 0L, false });
+                return;
+            case "set":
+                _output(game.Call("set", new object[] { words[2], words[3] }) as string ?? "! no setting " + words[2]);
+                return;
+            case "hit": game.Call("hit", new object[] { Player(words[2]).CharacterId, Kind(words), Amount(words, 3) }); return;
+            case "fall": game.Call("fall", new object[] { Amount(words, 2) }); return;
+            case "tame":
+            case "summon": _things[words[2]] = (game, (long)game.Call(words[1].ToLowerInvariant(), new object[] { words[2] })); return;
+            case "build": _things[words[3]] = (game, (long)game.Call("build", new object[] { Prefab(words[2]), words[3] })); return;
+            default: game.Call("console", new object[] { string.Join(" ", words, 1, words.Length - 1) }); return;
+        }
+    }
+
+    private void DoThing(GameHandle owner, long id, string[] words)
+    {
+        if (!owner.InWorld) throw new InvalidOperationException(words[0] + "'s game has left the world");
+        switch (words[1].ToLowerInvariant())
+        {
+            case "follow": owner.Call("follow", new object[] { id, Player(words[2]).Name }); return;
+            case "attack": owner.Call("attack", new object[] { id, Player(words[2]).CharacterId, Amount(words, 3) }); return;
+            case "hit": owner.Call("trigger", new object[] { id, Player(words[2]).CharacterId, Amount(words, 3) }); return;
+            default: throw new ArgumentException($"{words[0]} can follow, attack or hit");
+        }
+    }
+
+    private GameHandle Boot(string name, bool dedicated)
+    {
+        if (_games.ContainsKey(name)) throw new InvalidOperationException(name + " is already running");
+        var context = new GameContext(name);
+        long uid = ++_lastUid;
+        var plugins = new List<Assembly> { context.Load("SkillSteal") };
+        if (_pvprt) plugins.Insert(0, context.Load("PvPRespawnTimer"));
+        Action<string> log = text => _output($"{name,-6} | {text}");
+        Action<long, string, byte[]> send = (target, method, data) => _inFlight.Add((uid, target, method, data));
+        var call = (Func<string, object[], object>)context.Load("Stubs").GetType("GameProcess").GetMethod("Boot").Invoke(null,
+            new object[] { Path.Combine(_folder, name), dedicated, name, uid, 1000 + uid, log, send, plugins.ToArray() });
+        var game = new GameHandle { Name = name, Uid = uid, Call = call };
+        _games[name] = game;
+        return game;
+    }
+
+    private void Enter(GameHandle game, bool server)
+    {
+        if (game.InWorld) throw new InvalidOperationException(game.Name + " is already in the world");
+        if (server) _server = game;
+        game.CharacterId = (long)game.Call("enter", new object[] { server, _server.Uid, _objects, 100f * game.Uid });
+        game.InWorld = true;
+        if (!server) _server.Call("peer", new object[] { game.Uid, game.Name, game.CharacterId, true });
+    }
+
+    // One frame: every game updates, then the packages sent during the last frame arrive.
+    private void Step()
+    {
+        _time += FrameSeconds;
+        var arriving = _inFlight;
+        _inFlight = new List<(long, long, string, byte[])>();
+        foreach (GameHandle game in _games.Values) game.Call("frame", new object[] { (float)_time });
+        foreach (var package in arriving)
+        {
+            foreach (GameHandle game in _games.Values)
+            {
+                if (game.Uid == package.Target && game.InWorld) game.Call("receive", new object[] { package.Sender, package.Method, package.Data });
+            }
+        }
+    }
+
+    private GameHandle Game(string name) =>
+        _games.TryGetValue(name, out GameHandle game) ? game : throw new ArgumentException("no game or thing named " + name);
+
+    private GameHandle Player(string name)
+    {
+        GameHandle game = Game(name);
+        return game.InWorld && game.CharacterId != 0 ? game : throw new ArgumentException(name + " is not a player in the world");
+    }
+
+    private static string Prefab(string kind) => kind.ToLowerInvariant() == "turret" ? "Turret" : "Trap";
+
+    // "fire", "spirit" or "poison" after the victim's name; a plain hit otherwise.
+    private static string Kind(string[] words) => words.Length > 3 && !float.TryParse(words[3], out _) ? words[3].ToLowerInvariant() : "";
+
+    // The first number from that word on, or the default damage.
+    private static float Amount(string[] words, int from)
+    {
+        for (int i = from; i < words.Length; i++)
+        {
+            if (float.TryParse(words[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float amount)) return amount;
+        }
+        return DefaultDamage;
+    }
+
+    private sealed class GameHandle
+    {
+        public string Name;
+        public long Uid;
+        public long CharacterId;
+        public bool InWorld;
+        public Func<string, object[], object> Call;
+    }
+
+    // A game's own copy of the stubs and the plugins; Harmony and the framework stay shared.
+    private sealed class GameContext : AssemblyLoadContext
+    {
+        public GameContext(string name) : base(name) { }
+
+        public Assembly Load(string name) => LoadFromAssemblyName(new AssemblyName(name));
+
+        protected override Assembly Load(AssemblyName name) =>
+            name.Name is "Stubs" or "SkillSteal" or "PvPRespawnTimer"
+                ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
+                : null;
+    }
+}

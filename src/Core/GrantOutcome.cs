@@ -1,0 +1,10 @@
+namespace SkillSteal.Core
+{
+    /// <summary>What became of the killer's share of a steal.</summary>
+    public enum GrantOutcome
+    {
+        Granted,
+        KillerOffline,
+        NothingStolen
+    }
+}
