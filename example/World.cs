@@ -68,12 +68,9 @@ public sealed class World : IDisposable
     {
         switch (words[0].ToLowerInvariant())
         {
-            case "server": Enter(Boot("server", true), true); return;
-            case "host": Enter(Boot(words[1], false), true); return;
-            case "join":
-                if (_server == null) throw new InvalidOperationException("start a server first: server, or host <name>");
-                Enter(_games.TryGetValue(words[1], out GameHandle known) ? known : Boot(words[1], false), false);
-                return;
+            case "server": Enter(Process("server", true), true); return;
+            case "host": Enter(Process(words[1], false), true); return;
+            case "join": Enter(Process(words[1], false), false); return;
             case "wait":
                 for (double s = 0; s < double.Parse(words[1], CultureInfo.InvariantCulture) - 1e-6; s += FrameSeconds) Step();
                 return;
@@ -86,12 +83,7 @@ public sealed class World : IDisposable
         GameHandle game = Game(words[0]);
         switch (words.Length > 1 ? words[1].ToLowerInvariant() : "")
         {
-            case "leave":
-                if (game == _server) throw new InvalidOperationException("the server stays until the end");
-                game.Call("leave", new object[0]);
-                game.InWorld = false;
-                _server.Call("peer", new object[] { game.Uid, game.Name, 0L, false });
-                return;
+            case "leave": Leave(game); return;
             case "set":
                 _output(game.Call("set", new object[] { words[2], words[3] }) as string ?? "! no setting " + words[2]);
                 return;
@@ -116,9 +108,11 @@ public sealed class World : IDisposable
         }
     }
 
+    // A game process keeps running after it leaves the world, and can enter again.
+    private GameHandle Process(string name, bool dedicated) => _games.TryGetValue(name, out GameHandle game) ? game : Boot(name, dedicated);
+
     private GameHandle Boot(string name, bool dedicated)
     {
-        if (_games.ContainsKey(name)) throw new InvalidOperationException(name + " is already running");
         var context = new GameContext(name);
         long uid = ++_lastUid;
         var plugins = new List<Assembly> { context.Load("SkillSteal") };
@@ -135,10 +129,30 @@ public sealed class World : IDisposable
     private void Enter(GameHandle game, bool server)
     {
         if (game.InWorld) throw new InvalidOperationException(game.Name + " is already in the world");
+        if (server == (_server != null)) throw new InvalidOperationException(server ? "a server is running" : "start a server first: server, or host <name>");
         if (server) _server = game;
         game.CharacterId = (long)game.Call("enter", new object[] { server, _server.Uid, _objects, 100f * game.Uid });
         game.InWorld = true;
         if (!server) _server.Call("peer", new object[] { game.Uid, game.Name, game.CharacterId, true });
+    }
+
+    // When the server leaves, the world ends for every player.
+    private void Leave(GameHandle game)
+    {
+        if (game == _server)
+        {
+            foreach (GameHandle other in _games.Values)
+            {
+                if (other != game && other.InWorld) Leave(other);
+            }
+            _server = null;
+        }
+        else
+        {
+            _server.Call("peer", new object[] { game.Uid, game.Name, 0L, false });
+        }
+        game.Call("leave", new object[0]);
+        game.InWorld = false;
     }
 
     // One frame: every game updates, then the packages sent during the last frame arrive.

@@ -95,6 +95,7 @@ public static class GameProcess
         ZNetScene.instance = null;
         ZRoutedRpc.instance = null;
         MessageHud.instance = null;
+        UnityEngine.Debug.Log("Left the world");
         return null;
     }
 
