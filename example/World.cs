@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 
 namespace ExampleHost;
@@ -46,7 +48,7 @@ public sealed class World : IDisposable
         {
             Do(words);
         }
-        catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is FormatException || ex is IndexOutOfRangeException)
+        catch (Exception ex)
         {
             _output("! " + ex.Message);
         }
@@ -68,10 +70,10 @@ public sealed class World : IDisposable
     {
         switch (words[0].ToLowerInvariant())
         {
-            case "server": Enter(Process("server", true), true); return;
-            case "host": Enter(Process(words[1], false), true); return;
-            case "join": Enter(Process(words[1], false), false); return;
-            case "wait":
+            case "server" when words.Length == 1: Enter(Process("server", true), true); return;
+            case "host" when words.Length == 2: Enter(Process(words[1], false), true); return;
+            case "join" when words.Length == 2: Enter(Process(words[1], false), false); return;
+            case "wait" when words.Length == 2:
                 for (double s = 0; s < double.Parse(words[1], CultureInfo.InvariantCulture) - 1e-6; s += FrameSeconds) Step();
                 return;
         }
@@ -81,6 +83,7 @@ public sealed class World : IDisposable
             return;
         }
         GameHandle game = Game(words[0]);
+        if (!game.InWorld && words[1] != "set") throw new InvalidOperationException(game.Name + " is not in the world");
         switch (words.Length > 1 ? words[1].ToLowerInvariant() : "")
         {
             case "leave": Leave(game); return;
@@ -113,7 +116,7 @@ public sealed class World : IDisposable
 
     private GameHandle Boot(string name, bool dedicated)
     {
-        var context = new GameContext(name);
+        var context = new GameContext(Path.Combine(_folder, name));
         long uid = ++_lastUid;
         var plugins = new List<Assembly> { context.Load("SkillSteal") };
         if (_pvprt) plugins.Insert(0, context.Load("PvPRespawnTimer"));
@@ -212,8 +215,20 @@ public sealed class World : IDisposable
         public Assembly Load(string name) => LoadFromAssemblyName(new AssemblyName(name));
 
         protected override Assembly Load(AssemblyName name) =>
-            name.Name is "Stubs" or "SkillSteal" or "PvPRespawnTimer"
-                ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
-                : null;
+            name.Name is "Stubs" or "SkillSteal" or "PvPRespawnTimer" ? LoadOwnCopy(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+
+        // Harmony finds a patch method by its module's id (UnpatchAll does), so each game's copy gets
+        // an id of its own, as the copy in a separate game process would be found alone.
+        private Assembly LoadOwnCopy(string path)
+        {
+            byte[] image = File.ReadAllBytes(path);
+            using (var pe = new PEReader(new MemoryStream(image)))
+            {
+                MetadataReader metadata = pe.GetMetadataReader();
+                byte[] mvid = metadata.GetGuid(metadata.GetModuleDefinition().Mvid).ToByteArray();
+                Guid.NewGuid().ToByteArray().CopyTo(image, image.AsSpan().IndexOf(mvid));
+            }
+            return LoadFromStream(new MemoryStream(image));
+        }
     }
 }

@@ -130,7 +130,9 @@ public static class GameProcess
 
     private static GameObject Find(long id) => ZNetScene.instance.FindInstance(new ZDOID(id));
 
-    private static ZDOID LocalId() => Player.m_localPlayer.GetComponent<ZNetView>().GetZDO().m_uid;
+    private static Player Local() => Player.m_localPlayer ?? throw new InvalidOperationException("no living local player");
+
+    private static ZDOID LocalId() => Local().GetComponent<ZNetView>().GetZDO().m_uid;
 
     private static object Hit(long target, string kind, float amount)
     {
@@ -150,14 +152,14 @@ public static class GameProcess
     {
         var hit = new HitData { m_hitType = HitData.HitType.Fall };
         hit.m_damage.m_damage = amount;
-        Player.m_localPlayer.Damage(hit);
+        Local().Damage(hit);
         return null;
     }
 
     // A new object of this game beside the local player.
     private static GameObject Spawn(string prefab, string name)
     {
-        Vector3 at = Player.m_localPlayer.transform.position;
+        Vector3 at = Local().transform.position;
         ZDO zdo = ZDOMan.instance.CreateNewZDO(prefab, name, new Vector3(at.x + 1f, 0f, 0f));
         return ZNetScene.instance.CreateObject(zdo);
     }

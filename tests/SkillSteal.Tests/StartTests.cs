@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Text.RegularExpressions;
 using HarmonyLib;
 using Xunit;
@@ -10,8 +11,10 @@ namespace SkillSteal.Tests;
 // Jobs 1, 2 (local), 10 and 13 in a world that one player hosts.
 public class StartTests
 {
-    private static int Patches() =>
-        Harmony.GetAllPatchedMethods().Count(method => Harmony.GetPatchInfo(method).Owners.Contains(Plugin.PluginGuid));
+    // The methods patched in this session's games: each game's load context is named after its folder.
+    private static int Patches(Session session) => Harmony.GetAllPatchedMethods().Count(method =>
+        AssemblyLoadContext.GetLoadContext(method.DeclaringType.Assembly).Name.StartsWith(session.Folder)
+        && Harmony.GetPatchInfo(method).Owners.Contains(Plugin.PluginGuid));
 
     [Fact]
     public void Start_logs_writes_every_setting_once_and_OnDestroy_removes_the_patches()
@@ -24,10 +27,10 @@ public class StartTests
         Assert.Equal(new[] { "[1 - Steal]", "[2 - Combat]", "[3 - Server]", "[4 - Client]", "[9 - Debug]" }, Regex.Matches(file, @"^\[.*\]", RegexOptions.Multiline).Select(m => m.Value));
         Assert.Equal(11, Regex.Matches(file, @"^\w+ = ", RegexOptions.Multiline).Count);
         Assert.Contains("# Acceptable value range: From 5 to 600\nCombatDurationSeconds = 60", file);
-        Assert.Equal(11, Patches());
+        Assert.Equal(11, Patches(session));
 
         session.Dispose();
-        Assert.Equal(0, Patches());
+        Assert.Equal(0, Patches(session));
     }
 
     [Fact]
