@@ -13,7 +13,7 @@ public static class Program
             Console.Error.WriteLine("Usage: ExampleHost <world folder> [--pvprt]");
             return 2;
         }
-        using var world = new World(args[0], args.Contains("--pvprt"), Console.WriteLine);
+        using var world = args.Contains("--pvprt") ? new World(args[0], Console.WriteLine, "PvPRespawnTimer") : new World(args[0], Console.WriteLine);
         string line;
         while ((line = Console.ReadLine()) != null)
         {

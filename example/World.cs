@@ -19,7 +19,8 @@ public sealed class World : IDisposable
     private const float DefaultDamage = 10f;
 
     private readonly string _folder;
-    private readonly bool _pvprt;
+    // Plugin assemblies loaded into every game before SkillSteal.dll, such as PvPRespawnTimer.
+    private readonly string[] _plugins;
     private readonly Action<string> _output;
     // The world's object data (ZDO values and owners), shared by every game.
     private readonly Dictionary<long, Dictionary<int, object>> _objects = new Dictionary<long, Dictionary<int, object>>();
@@ -31,10 +32,10 @@ public sealed class World : IDisposable
     private double _time;
     private long _lastUid;
 
-    public World(string folder, bool pvprt, Action<string> output)
+    public World(string folder, Action<string> output, params string[] plugins)
     {
         _folder = Path.GetFullPath(folder);
-        _pvprt = pvprt;
+        _plugins = plugins;
         _output = output;
     }
 
@@ -116,10 +117,11 @@ public sealed class World : IDisposable
 
     private GameHandle Boot(string name, bool dedicated)
     {
-        var context = new GameContext(Path.Combine(_folder, name));
+        var context = new GameContext(Path.Combine(_folder, name), _plugins);
         long uid = ++_lastUid;
-        var plugins = new List<Assembly> { context.Load("SkillSteal") };
-        if (_pvprt) plugins.Insert(0, context.Load("PvPRespawnTimer"));
+        var plugins = new List<Assembly>();
+        foreach (string plugin in _plugins) plugins.Add(context.Load(plugin));
+        plugins.Add(context.Load("SkillSteal"));
         Action<string> log = text => _output($"{name,-6} | {text}");
         Action<long, string, byte[]> send = (target, method, data) => _inFlight.Add((uid, target, method, data));
         var call = (Func<string, object[], object>)context.Load("Stubs").GetType("GameProcess").GetMethod("Boot").Invoke(null,
@@ -210,12 +212,16 @@ public sealed class World : IDisposable
     // A game's own copy of the stubs and the plugins; Harmony and the framework stay shared.
     private sealed class GameContext : AssemblyLoadContext
     {
-        public GameContext(string name) : base(name) { }
+        private readonly string[] _plugins;
+
+        public GameContext(string name, string[] plugins) : base(name) => _plugins = plugins;
 
         public Assembly Load(string name) => LoadFromAssemblyName(new AssemblyName(name));
 
         protected override Assembly Load(AssemblyName name) =>
-            name.Name is "Stubs" or "SkillSteal" or "PvPRespawnTimer" ? LoadOwnCopy(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+            name.Name is "Stubs" or "SkillSteal" || Array.IndexOf(_plugins, name.Name) >= 0
+                ? LoadOwnCopy(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
+                : null;
 
         // Harmony finds a patch method by its module's id (UnpatchAll does), so each game's copy gets
         // an id of its own, as the copy in a separate game process would be found alone.

@@ -9,13 +9,13 @@ namespace SkillSteal.Tests;
 // Typed lines through the example host, as its start command runs them, with the output kept.
 public sealed class Session : IDisposable
 {
-    private readonly bool _pvprt;
+    private readonly string[] _plugins;
     private World _world;
 
-    public Session(bool pvprt = false)
+    public Session(params string[] plugins)
     {
-        _pvprt = pvprt;
-        _world = new World(Folder, pvprt, Output.Add);
+        _plugins = plugins;
+        _world = new World(Folder, Output.Add, plugins);
     }
 
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "sksteal-" + Guid.NewGuid().ToString("N"));
@@ -33,7 +33,7 @@ public sealed class Session : IDisposable
     public void Restart()
     {
         _world.Dispose();
-        _world = new World(Folder, _pvprt, Output.Add);
+        _world = new World(Folder, Output.Add, _plugins);
     }
 
     public string File(string game, string path) => System.IO.File.ReadAllText(Path.Combine(Folder, game, "BepInEx", path));
