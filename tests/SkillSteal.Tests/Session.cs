@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using ExampleHost;
 
 namespace SkillSteal.Tests;
@@ -34,6 +35,21 @@ public sealed class Session : IDisposable
     {
         _world.Dispose();
         _world = new World(Folder, Output.Add, _plugins);
+    }
+
+    // A package that arrives in that game as if the game with uid `sender` had sent it (uids count from 1 in start order).
+    public string Deliver(string game, long sender, string method, byte[] payload)
+    {
+        var games = (System.Collections.IDictionary)typeof(World).GetField("_games", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_world);
+        object handle = games[game];
+        var call = (Func<string, object[], object>)handle.GetType().GetField("Call").GetValue(handle);
+        var package = new byte[4 + payload.Length];
+        BitConverter.GetBytes(payload.Length).CopyTo(package, 0);
+        payload.CopyTo(package, 4);
+        int from = Output.Count;
+        call("receive", new object[] { sender, method, package });
+        _world.Run("wait 0"); // the frames until nothing is in flight
+        return string.Join("\n", Output.Skip(from));
     }
 
     public string File(string game, string path) => System.IO.File.ReadAllText(Path.Combine(Folder, game, "BepInEx", path));
