@@ -62,6 +62,14 @@ public class CreditTests
     }
 
     [Fact]
+    public void The_final_blow_of_ones_own_creature_is_Mob_and_of_ones_own_hit_Self()
+    {
+        using var session = World("Ana tame wolf", "Bob hit Ana 10");
+        Assert.Contains("PvP death: credit Bob (1003, Direct), final blow Mob", session.Run("wolf attack Ana 200"));
+        Assert.Contains("PvP death: credit Bob (1003, Direct), final blow Self", session.Run("wait 10", "Bob hit Ana 10", "Ana hit Ana 200"));
+    }
+
+    [Fact]
     public void Each_kind_switched_off_gives_no_credit()
     {
         using var session = World("server set CountTames false", "server set CountSummons false", "server set CountTrapsAndDefenses false",

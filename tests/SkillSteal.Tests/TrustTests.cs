@@ -53,5 +53,8 @@ public class TrustTests
         string replay = session.Deliver("Bob", 1, "SkillSteal_StealGrant", grant);
         Assert.Contains($"Dropped a repeated StealGrant death {death}", replay);
         Assert.DoesNotContain("Stole from", replay);
+
+        string unknown = session.Deliver("Bob", 1, "SkillSteal_StealGrant", HandshakePackets.WriteGrant(99, "Ana", new[] { new StolenSkillEntry(50, "Magic", 3) }));
+        Assert.Contains("[killer] Skipped Magic (50) from Ana: this game doesn't know that skill", unknown);
     }
 }
