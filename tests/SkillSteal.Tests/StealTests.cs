@@ -7,8 +7,13 @@ namespace SkillSteal.Tests;
 // Jobs 2 (the server's settings), 4 to 9 and 11 across the games of a world.
 public class StealTests
 {
-    private static string Log(Session session) =>
-        session.File("server", Path.Combine("SkillSteal", "steal-" + DateTime.Now.ToString("yyyy-MM-dd") + ".log"));
+    // The server's steal log: one file a day, steal-YYYY-MM-DD.log.
+    private static string Log(Session session)
+    {
+        string[] files = Directory.GetFiles(Path.Combine(session.Folder, "server", "BepInEx", "SkillSteal"), "steal-????-??-??.log");
+        Assert.NotEmpty(files);
+        return string.Concat(System.Linq.Enumerable.Select(files, File.ReadAllText));
+    }
 
     [Fact]
     public void Bob_kills_Ana_and_takes_one_level_of_each_of_her_top_skills()
