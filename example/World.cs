@@ -84,8 +84,9 @@ public sealed class World : IDisposable
             return;
         }
         GameHandle game = Game(words[0]);
-        if (!game.InWorld && words[1] != "set") throw new InvalidOperationException(game.Name + " is not in the world");
-        switch (words.Length > 1 ? words[1].ToLowerInvariant() : "")
+        string verb = words.Length > 1 ? words[1].ToLowerInvariant() : "";
+        if (!game.InWorld && verb != "set") throw new InvalidOperationException(game.Name + " is not in the world");
+        switch (verb)
         {
             case "leave": Leave(game); return;
             case "set":
@@ -94,7 +95,7 @@ public sealed class World : IDisposable
             case "hit": game.Call("hit", new object[] { Player(words[2]).CharacterId, Kind(words), Amount(words, 3) }); return;
             case "fall": game.Call("fall", new object[] { Amount(words, 2) }); return;
             case "tame":
-            case "summon": _things[words[2]] = (game, (long)game.Call(words[1].ToLowerInvariant(), new object[] { words[2] })); return;
+            case "summon": _things[words[2]] = (game, (long)game.Call(verb, new object[] { words[2] })); return;
             case "build": _things[words[3]] = (game, (long)game.Call("build", new object[] { Prefab(words[2]), words[3] })); return;
             default: game.Call("console", new object[] { string.Join(" ", words, 1, words.Length - 1) }); return;
         }
