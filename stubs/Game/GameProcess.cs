@@ -43,13 +43,13 @@ public static class GameProcess
             case "console": s_terminal.TryRunCommand((string)args[0]); return null;
             case "set": return Set((string)args[0], (string)args[1]);
             case "quit": Chainloader.SendAll("OnDestroy"); return null;
-            case "hit": return Hit((long)args[0], (string)args[1], (float)args[2]);
+            case "hit": return Strike((long)args[0], Id(Local()), HitData.HitType.PlayerHit, (string)args[1], (float)args[2]);
             case "fall": return Fall((float)args[0]);
             case "tame": return Tame(Spawn("Creature", (string)args[0]));
             case "summon": return Summon(Spawn("Summon", (string)args[0]));
             case "build": return Build((string)args[0], (string)args[1]);
             case "follow": Find((long)args[0]).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_follow, (string)args[1]); return null;
-            case "attack": return Attack((long)args[0], (long)args[1], (float)args[2]);
+            case "attack": return Strike((long)args[1], new ZDOID((long)args[0]), HitData.HitType.EnemyHit, "", (float)args[2]);
             case "trigger": return Trigger((long)args[0], (long)args[1], (float)args[2]);
             default: throw new ArgumentException("Unknown verb " + verb);
         }
@@ -68,7 +68,7 @@ public static class GameProcess
         MessageHud.instance = main.AddComponent<MessageHud>();
         s_terminal = main.AddComponent<Terminal>();
         ZNetScene.instance.Sync();
-        return s_dedicated ? 0L : Game.instance.SpawnPlayer().GetComponent<ZNetView>().GetZDO().m_uid.m_id;
+        return s_dedicated ? 0L : Id(Game.instance.SpawnPlayer()).m_id;
     }
 
     private static object Peer(long uid, string name, long characterId, bool joined)
@@ -132,11 +132,12 @@ public static class GameProcess
 
     private static Player Local() => Player.m_localPlayer ?? throw new InvalidOperationException("no living local player");
 
-    private static ZDOID LocalId() => Local().GetComponent<ZNetView>().GetZDO().m_uid;
+    private static ZDOID Id(Component component) => component.GetComponent<ZNetView>().GetZDO().m_uid;
 
-    private static object Hit(long target, string kind, float amount)
+    // A hit by a player or a creature: plain damage, or fire, spirit or poison.
+    private static object Strike(long target, ZDOID attacker, HitData.HitType type, string kind, float amount)
     {
-        var hit = new HitData { m_hitType = HitData.HitType.PlayerHit, m_attacker = LocalId() };
+        var hit = new HitData { m_hitType = type, m_attacker = attacker };
         switch (kind)
         {
             case "fire": hit.m_damage.m_fire = amount; break;
@@ -167,7 +168,7 @@ public static class GameProcess
     private static long Tame(GameObject creature)
     {
         creature.GetComponent<Tameable>().Tame();
-        return creature.GetComponent<ZNetView>().GetZDO().m_uid.m_id;
+        return Id(creature.transform).m_id;
     }
 
     private static long Summon(GameObject creature)
@@ -182,15 +183,7 @@ public static class GameProcess
     {
         GameObject piece = Spawn(prefab, name);
         piece.GetComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID());
-        return piece.GetComponent<ZNetView>().GetZDO().m_uid.m_id;
-    }
-
-    private static object Attack(long creature, long target, float amount)
-    {
-        var hit = new HitData { m_hitType = HitData.HitType.EnemyHit, m_attacker = new ZDOID(creature) };
-        hit.m_damage.m_damage = amount;
-        Find(target).GetComponent<Character>().Damage(hit);
-        return null;
+        return Id(piece.transform).m_id;
     }
 
     private static object Trigger(long piece, long target, float amount)
