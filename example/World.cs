@@ -97,6 +97,7 @@ public sealed class World : IDisposable
             case "tame":
             case "summon": _things[words[2]] = (game, (long)game.Call(verb, new object[] { words[2] })); return;
             case "build": _things[words[3]] = (game, (long)game.Call("build", new object[] { Prefab(words[2]), words[3] })); return;
+            case "skillcap": game.Call("skillcap", new object[] { float.Parse(words[2], CultureInfo.InvariantCulture) }); return;
             default: game.Call("console", new object[] { string.Join(" ", words, 1, words.Length - 1) }); return;
         }
     }
@@ -186,7 +187,12 @@ public sealed class World : IDisposable
         return game.InWorld && game.CharacterId != 0 ? game : throw new ArgumentException(name + " is not a player in the world");
     }
 
-    private static string Prefab(string kind) => kind.ToLowerInvariant() == "turret" ? "Turret" : "Trap";
+    private static string Prefab(string kind) => kind.ToLowerInvariant() switch
+    {
+        "trap" => "Trap",
+        "turret" => "Turret",
+        _ => throw new ArgumentException("a player can build a trap or a turret, not " + kind),
+    };
 
     // "fire", "spirit" or "poison" after the victim's name; a plain hit otherwise.
     private static string Kind(string[] words) => words.Length > 3 && !float.TryParse(words[3], out _) ? words[3].ToLowerInvariant() : "";

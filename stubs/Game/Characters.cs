@@ -294,7 +294,8 @@ public class Skills
         return skill;
     }
 
-    // With the cap on, the other skills give up levels evenly until the total fits the cap again.
+    // With the cap on, the other skills give up whole levels evenly, as many as the total needs to
+    // fit the cap again.
     private void RebalanceSkills(SkillType raised)
     {
         float total = 0f;
@@ -304,13 +305,9 @@ public class Skills
             total += skill.m_level;
             if (skill.m_info.m_skill != raised && skill.m_level > 0f) others.Add(skill);
         }
-        foreach (Skill skill in others)
-        {
-            if (total <= m_totalSkillCap) break;
-            float cut = Math.Min(skill.m_level, (total - m_totalSkillCap) / others.Count);
-            skill.m_level -= cut;
-            total -= cut;
-        }
+        if (total <= m_totalSkillCap || others.Count == 0) return;
+        float cut = (float)Math.Ceiling((total - m_totalSkillCap) / others.Count);
+        foreach (Skill skill in others) skill.m_level -= Math.Min(skill.m_level, cut);
     }
 
     // The console's raiseskill: whole levels, and the fraction of the amount fills the bar.

@@ -51,6 +51,7 @@ public static class GameProcess
             case "follow": Find((long)args[0]).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_follow, (string)args[1]); return null;
             case "attack": return Strike((long)args[1], new ZDOID((long)args[0]), HitData.HitType.EnemyHit, "", (float)args[2]);
             case "trigger": return Trigger((long)args[0], (long)args[1], (float)args[2]);
+            case "skillcap": return SkillCap((float)args[0]);
             default: throw new ArgumentException("Unknown verb " + verb);
         }
     }
@@ -184,6 +185,15 @@ public static class GameProcess
         GameObject piece = Spawn(prefab, name);
         piece.GetComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID());
         return Id(piece.transform).m_id;
+    }
+
+    // The game's total skill cap, on for the local player's skills.
+    private static object SkillCap(float total)
+    {
+        Skills skills = Local().GetSkills();
+        skills.m_useSkillCap = true;
+        skills.m_totalSkillCap = total;
+        return null;
     }
 
     private static object Trigger(long piece, long target, float amount)

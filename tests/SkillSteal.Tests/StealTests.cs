@@ -98,20 +98,23 @@ public class StealTests
     }
 
     [Fact]
-    public void The_killer_gets_a_grant_at_respawn_and_a_skill_at_100_stays()
+    public void The_killer_gets_a_grant_at_respawn_a_skill_at_100_stays_and_the_skill_cap_is_reapplied()
     {
         using var session = new Session();
-        session.Run("server", "join Ana", "join Bob", "Ana raiseskill swords 20", "Ana raiseskill axes 20", "Bob raiseskill swords 100");
+        session.Run("server", "join Ana", "join Bob", "Ana raiseskill swords 21", "Ana raiseskill axes 20", "Bob raiseskill swords 100",
+            "Bob set DebugLogging true", "Bob skillcap 100");
         string dead = session.Run("Bob hit Ana 200", "wait 5", "Bob fall 200", "wait 6");
         Assert.Contains("Bob    | [Info   :Skill Steal] Accepted StealGrant death ", dead);
-        Assert.Contains("from Ana: Axes,Swords; no local player yet (respawn load), applying when the player spawns", dead);
+        Assert.Contains("from Ana: Swords,Axes; no local player yet (respawn load), applying when the player spawns", dead);
         Assert.DoesNotContain("Stole from", dead);
 
         string respawn = session.Run("wait 5");
         Assert.Contains("Bob    | Bob spawned\nBob    | [Info   :Skill Steal] Player spawned: applying 0 queued steal(s) and 1 queued grant(s)", respawn);
-        Assert.Contains("Axes 0 (0 %) -> Axes 1 (0 %); Swords 100 (0 %) (capped)", respawn);
+        Assert.Contains("Swords 100 (0 %) (capped); Axes 0 (0 %) -> Axes 1 (0 %)", respawn);
         Assert.Contains("[banner] +0 Swords / Already at max level", respawn);
         Assert.Contains("[banner] +1 Axes / Stolen from Ana", respawn);
+        Assert.Contains("Bob    | [Info   :Skill Steal] [debug] Skill cap is on: rebalanced after gaining Axes", respawn);
+        Assert.Contains("Swords (Swords): level 99, progress 0 %", session.Run("Bob sksteal_status"));
     }
 
     [Fact]
