@@ -1,6 +1,6 @@
 /*
  * Holds the shared state of the process: the ledger of damage taken, the maps that stop repeated
- * messages from being handled twice, and the server's queues. Every time-based piece uses one
+ * messages from being handled twice, and the spawn queues. Every time-based piece uses one
  * Clock built on Unity's Time.time, so all their times are in seconds. ResetCombat clears only the
  * data used to decide who killed whom, while ResetAll also drops held banners, the pending death,
  * all maps and both queues.
@@ -14,8 +14,8 @@ using UnityEngine;
 namespace SkillSteal
 {
     /// <summary>
-    /// Mutable global state: this process's ledger of recent damage taken, the server's queues,
-    /// and the actions waiting on a server reply.
+    /// Mutable global state: this process's ledger of recent damage taken, the server's steals
+    /// waiting on the victim's reply, and the requests and grants held until the player spawns.
     /// </summary>
     internal static class ModState
     {
@@ -32,16 +32,16 @@ namespace SkillSteal
         /// <summary>DeathMessage ids already resolved (the message can repeat).</summary>
         public static readonly ExpiringMap<bool> SeenDeaths = new ExpiringMap<bool>(Clock, 300f);
 
-        /// <summary>Client: steals awaiting a reply from the server.</summary>
+        /// <summary>Server: steals awaiting the victim's reply.</summary>
         public static readonly ExpiringMap<OutstandingSteal> OutstandingSteals = new ExpiringMap<OutstandingSteal>(Clock, 60f);
 
         /// <summary>Client: victim deaths already granted to the killer (the steal message can repeat).</summary>
         public static readonly ExpiringMap<bool> GrantedDeaths = new ExpiringMap<bool>(Clock, 300f);
 
-        /// <summary>Server: requests waiting for the victim's reply.</summary>
+        /// <summary>Client: steal requests held until the player spawns.</summary>
         public static readonly List<StealRequest> QueuedRequests = new List<StealRequest>();
 
-        /// <summary>Server: killer grants waiting to be delivered.</summary>
+        /// <summary>Client: killer grants held until the player spawns.</summary>
         public static readonly List<StealGrant> QueuedGrants = new List<StealGrant>();
 
         public static void RefreshSelfId()

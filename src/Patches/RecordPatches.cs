@@ -198,10 +198,10 @@ namespace SkillSteal.Patches
                 {
                     facts = AttackFacts.FromPlayer(player.GetPlayerID(), player.GetPlayerName());
                 }
-                else if (CreatureOwners.TryGetOwner(attacker, out long ownerId, out string ownerName, out bool tamed)
+                else if (CreatureOwners.TryGetOwner(attacker, out long ownerId, out string ownerName, out bool isSummon)
                     && !CreatureOwners.IsLocalPlayerName(ownerName))
                 {
-                    facts = AttackFacts.FromCreatureOwner(ownerId, ownerName, tamed);
+                    facts = AttackFacts.FromCreatureOwner(ownerId, ownerName, isSummon);
                 }
                 else
                 {

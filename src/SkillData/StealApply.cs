@@ -68,8 +68,8 @@ namespace SkillSteal.SkillData
         }
 
         /// <summary>
-        /// Each entry is worth one GainLevel step; entry.Level is never read, so the killer's own
-        /// level decides the gain.
+        /// Each entry is worth one GainLevel step; entry.VictimLevelAfter is never read, so the
+        /// killer's own level decides the gain.
         /// </summary>
         public static void ApplyGain(Player player, StealGrant grant)
         {
