@@ -30,13 +30,13 @@ namespace SkillSteal
         public static PendingDeath PendingDeath { get; set; }
 
         /// <summary>DeathMessage ids already resolved (the message can repeat).</summary>
-        public static readonly ExpiringMap<bool> SeenDeaths = new ExpiringMap<bool>(Clock, 300f);
+        public static readonly ExpiringMap<bool> SeenDeaths = new ExpiringMap<bool>(Clock, StealRpc.DuplicateWindowSeconds);
 
         /// <summary>Server: steals awaiting the victim's reply.</summary>
-        public static readonly ExpiringMap<OutstandingSteal> OutstandingSteals = new ExpiringMap<OutstandingSteal>(Clock, 60f);
+        public static readonly ExpiringMap<OutstandingSteal> OutstandingSteals = new ExpiringMap<OutstandingSteal>(Clock, StealRpc.OutstandingSeconds);
 
         /// <summary>Client: victim deaths already granted to the killer (the steal message can repeat).</summary>
-        public static readonly ExpiringMap<bool> GrantedDeaths = new ExpiringMap<bool>(Clock, 300f);
+        public static readonly ExpiringMap<bool> GrantedDeaths = new ExpiringMap<bool>(Clock, StealRpc.DuplicateWindowSeconds);
 
         /// <summary>Client: steal requests held until the player spawns.</summary>
         public static readonly List<StealRequest> QueuedRequests = new List<StealRequest>();

@@ -274,7 +274,7 @@ internal static class DebugCommands
             int count = PluginConfig.SkillsStolen.Value;
             // An argument must parse as an invariant-culture integer from 1 to 20, e.g. "25" or
             // "abc" print usage. The configured default is not range-checked here.
-            if (args.Length > 0 && (!int.TryParse(args[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out count) || count < 1 || count > 20))
+            if (args.Length > 0 && (!int.TryParse(args[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out count) || count < 1 || count > PluginConfig.MaxSkillsStolen))
             {
                 Print(context, "Usage: sksteal_banner [1-20]");
                 return;
@@ -297,7 +297,7 @@ internal static class DebugCommands
             // Capped, e.g. 100 shows Capped and 99.5 shows Gain.
             foreach (var pick in picks)
                 banners.Add(UI.StealBanner.For(player, pick.Type,
-                    pick.Level >= 100f ? BannerKind.Capped : BannerKind.Gain, "Preview"));
+                    pick.Level >= SkillMath.MaxLevel ? BannerKind.Capped : BannerKind.Gain, "Preview"));
 
             // This check comes after the banners are built, so with ShowBanners off the list is
             // discarded and nothing reaches the queue.

@@ -18,7 +18,7 @@ namespace SkillSteal.Network
     /// </summary>
     internal static class StealLogFile
     {
-        public static string Folder => Path.Combine(Paths.BepInExRootPath, "SkillSteal");
+        public static string Folder => Path.Combine(Paths.BepInExRootPath, StealLogFormat.FolderName);
 
         // Process-lifetime: the FIRST loss logs, every later one stays silent -- re-armed by any success.
         private static bool _warned;

@@ -185,7 +185,7 @@ namespace SkillSteal.Network
                 // model's count.
                 var steal = new OutstandingSteal(
                     pvpKill, sender, ModState.Clock.Now,
-                    Math.Max(1, Math.Min(PluginConfig.SkillsStolen.Value, 20)));
+                    Math.Max(1, Math.Min(PluginConfig.SkillsStolen.Value, PluginConfig.MaxSkillsStolen)));
                 if (!ModState.OutstandingSteals.TryAdd(packet.DeathId, steal))
                     return;
 

@@ -30,8 +30,8 @@ namespace SkillSteal.SkillData
             string deathId = DeathIds.Format(request.DeathId);
             Log.Debug($"[victim] Levels after vanilla's death penalty (death {deathId}): {SkillAccess.Describe(player)}");
 
-            // Never take more than 32 levels, whatever the request asks for.
-            int loss = Math.Min(request.Count, 32);
+            // Never take more levels than a packet can carry, whatever the request asks for.
+            int loss = Math.Min(request.Count, HandshakePackets.MaxEntries);
             // Planning reads a snapshot taken before any write, so lowering one skill cannot
             // change how the others are chosen.
             List<SkillChange> changes = SkillMath.PlanLoss(SkillAccess.Snapshot(player), loss);
