@@ -45,9 +45,6 @@ namespace SkillSteal
         /// made under this id.
         /// </summary>
         private readonly Harmony _harmony = new Harmony(PluginGuid);
-        public Plugin()
-        {
-        }
 
         private void Awake()
         {

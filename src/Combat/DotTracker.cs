@@ -102,28 +102,28 @@ internal static class DotTracker
         // Hits that carry an attacker are credited as ordinary hits and never treated as ticks.
         if (local == null || hit == null || hit.HaveAttacker()) return null;
 
-        DotKind? flags = null;
+        DotKind? kind = null;
         // A burning hit with fire damage above 0 maps to Fire, one with only spirit damage maps to
         // Spirit, and one with neither returns null.
         if (hit.m_hitType == HitData.HitType.Burning)
         {
             // Fire and spirit burn share the burning hit type; the damage type tells them apart.
-            if (hit.m_damage.m_fire > 0f) flags = DotKind.Fire;
-            else if (hit.m_damage.m_spirit > 0f) flags = DotKind.Spirit;
+            if (hit.m_damage.m_fire > 0f) kind = DotKind.Fire;
+            else if (hit.m_damage.m_spirit > 0f) kind = DotKind.Spirit;
         }
         else if (hit.m_hitType == HitData.HitType.Poisoned)
         {
-            flags = DotKind.Poison;
+            kind = DotKind.Poison;
         }
-        if (flags == null) return null;
+        if (kind == null) return null;
 
         // Slots are pruned lazily here, when a tick arrives, rather than on a timer.
         PruneEnded(local);
         // With no bound instance there is no owner to credit, so the hit falls back to its hit
         // type.
-        if (!BoundInstances.ContainsKey(flags.Value)) return null;
+        if (!BoundInstances.ContainsKey(kind.Value)) return null;
 
-        return flags;
+        return kind;
     }
 
     public static void Reset()

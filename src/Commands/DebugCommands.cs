@@ -257,7 +257,7 @@ internal static class DebugCommands
     {
         public override string Name => "sksteal_banner";
         public override string Help =>
-            $"Skill Steal: preview the steal banners for your top skills without changing anything (sksteal_banner [count])";
+            "Skill Steal: preview the steal banners for your top skills without changing anything (sksteal_banner [count])";
         public override bool IsCheat => true;
 
         public override void Run(string[] args, Terminal context)

@@ -182,7 +182,7 @@ namespace SkillSteal.Network
                 }
 
                 // Clamp once, here: the steal and the log all read this
-                // model's count.
+                // steal's count.
                 var steal = new OutstandingSteal(
                     pvpKill, sender, ModState.Clock.Now,
                     Math.Max(1, Math.Min(PluginConfig.SkillsStolen.Value, PluginConfig.MaxSkillsStolen)));
@@ -279,10 +279,10 @@ namespace SkillSteal.Network
 
         private static void ApplyRequest(Player local, StealRequest request)
         {
-            List<StolenSkillEntry> victims;
+            List<StolenSkillEntry> stolen;
             try
             {
-                victims = StealApply.ApplyLoss(local, request);
+                stolen = StealApply.ApplyLoss(local, request);
             }
             catch (Exception ex)
             {
@@ -290,9 +290,9 @@ namespace SkillSteal.Network
                 return;
             }
 
-            var bytes = HandshakePackets.WriteResult(request.DeathId, victims);
+            var bytes = HandshakePackets.WriteResult(request.DeathId, stolen);
             if (SendToServer(_resultRpc, bytes, HandleResultOnServer))
-                Log.Debug($"StealResult sent: {victims.Count} skill(s), death {DeathIds.Format(request.DeathId)}");
+                Log.Debug($"StealResult sent: {stolen.Count} skill(s), death {DeathIds.Format(request.DeathId)}");
             else
                 Log.Warning($"StealResult not sent (no server connection), death {DeathIds.Format(request.DeathId)}");
         }

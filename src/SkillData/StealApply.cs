@@ -41,21 +41,20 @@ namespace SkillSteal.SkillData
             var lines = new List<string>(changes.Count);
             foreach (SkillChange change in changes)
             {
-                SkillChange applying = change; // a copy -- never hand the planner's element out for mutation
                 // The plan works on snapshot data, so the live skill is looked up again by type
                 // before it is written.
-                Skills.Skill skill = SkillAccess.Find(player, applying.Before.Type);
+                Skills.Skill skill = SkillAccess.Find(player, change.Before.Type);
                 if (skill == null)
                 {
-                    Log.Warning($"[victim] {applying.Before.Name} vanished before it could be lowered; skipped");
+                    Log.Warning($"[victim] {change.Before.Name} vanished before it could be lowered; skipped");
                     continue;
                 }
 
-                SkillAccess.Write(skill, applying.After);
+                SkillAccess.Write(skill, change.After);
                 // The entry stores the victim's new level, not the number of levels taken.
-                applied.Add(new StolenSkillEntry(applying.Before.Type, applying.Before.Name, applying.After.Level));
-                banners.Add(StealBanner.For(player, applying.Before.Type, BannerKind.Lose, request.KillerName));
-                lines.Add(applying.ToString());
+                applied.Add(new StolenSkillEntry(change.Before.Type, change.Before.Name, change.After.Level));
+                banners.Add(StealBanner.For(player, change.Before.Type, BannerKind.Lose, request.KillerName));
+                lines.Add(change.ToString());
             }
 
             Log.Info(applied.Count == 0
